@@ -751,17 +751,14 @@ namespace PrinciplesBeforePersonalities
             if (q.Length < 2 || currentBook == null) return;
             var flat = FlatPages();
             // The search starts on the current page just after the current selection and wraps
-            // round the whole book.
+            // round the whole book, ending on the current page again from the start of its text.
             int start = Math.Max(0, currentIndex);
-            for (int i = 0; i < flat.Count; i++)
+            for (int i = 0; i <= flat.Count; i++)
             {
                 var item = flat[(start + i) % flat.Count];
                 string text = item.Item2.Plain;
                 int from = (i == 0 && item.Item2.id == currentPage.id) ? reader.SelectionStart + reader.SelectionLength : 0;
                 int pos = text.IndexOf(q, from, StringComparison.OrdinalIgnoreCase);
-                // If nothing follows the selection on the current page, its earlier text is
-                // searched too.
-                if (pos < 0 && i == 0 && from > 0) pos = text.IndexOf(q, 0, StringComparison.OrdinalIgnoreCase);
                 if (pos >= 0)
                 {
                     if (item.Item2.id != currentPage.id)

@@ -96,5 +96,32 @@ namespace PrinciplesBeforePersonalities.Tests
             Assert.Equal("patient-reader", Saved.place.bookId);
             Assert.Equal("foreword-i", Saved.place.pageId);
         }
+
+        [Fact]
+        public void FindNextWalksEveryMatchOfTheBookAndWrapsRound()
+        {
+            Get<TextBox>("searchBox").Text = "lantern";
+            var found = new List<string>();
+            for (int i = 0; i < 4; i++)
+            {
+                Call("FindNext");
+                found.Add(PageId + "@" + Reader.SelectionStart);
+                Assert.Equal(7, Get<int>("pendingLength"));
+            }
+            var pages = Get<List<Book>>("books")[0].chapters.SelectMany(c => c.pages).ToList();
+            string Match(string pageId, int nth)
+            {
+                string text = pages.Single(p => p.id == pageId).Plain;
+                int pos = text.IndexOf("lantern");
+                for (int n = 1; n < nth; n++) pos = text.IndexOf("lantern", pos + 1);
+                return pageId + "@" + pos;
+            }
+            Assert.Equal(new[] { Match("page-1", 1), Match("page-1", 2), Match("page-3", 1), Match("page-1", 1) }, found);
+
+            Get<TextBox>("searchBox").Text = "nowhere";
+            Call("FindNext");
+            Assert.Equal("page-1", PageId);
+            Assert.Equal("No matches.", Get<Label>("statusLabel").Text);
+        }
     }
 }
