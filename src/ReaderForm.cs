@@ -29,6 +29,10 @@ namespace PrinciplesBeforePersonalities
         private int pendingLength = 0;
         private string pendingPage = null;
         private readonly Dictionary<string, NoteView> noteViews = new Dictionary<string, NoteView>();
+        // Fonts the tree and the page reuse on every rebuild instead of making new ones.
+        private Font boldNodeFont;
+        private readonly Font bodyFont = new Font("Georgia", 14f);
+        private readonly Font headingFont = new Font("Georgia", 12f, FontStyle.Bold);
 
         private TreeView tree;
         private TextBox filterBox;
@@ -160,6 +164,7 @@ namespace PrinciplesBeforePersonalities
                 ShowLines = false, ItemHeight = 24, Font = new Font("Segoe UI", 10f)
             };
             tree.AfterSelect += TreeAfterSelect;
+            boldNodeFont = new Font(tree.Font, FontStyle.Bold);
 
             var importButton = new Button
             {
@@ -291,7 +296,7 @@ namespace PrinciplesBeforePersonalities
             {
                 var bookNode = new TreeNode(book.title + "   " + book.subtitle)
                 {
-                    Tag = book, NodeFont = new Font(tree.Font, FontStyle.Bold)
+                    Tag = book, NodeFont = boldNodeFont
                 };
                 // Chapters without a part share one "Chapters" group; the group level only appears
                 // when there is more than one part.
@@ -315,7 +320,7 @@ namespace PrinciplesBeforePersonalities
                         if (ChapterHasNote(book, chapter)) title += "   note";
                         var node = new TreeNode(title) { Tag = chapter };
                         if (currentChapter != null && chapter.id == currentChapter.id && currentBook != null && book.id == currentBook.id)
-                            node.NodeFont = new Font(tree.Font, FontStyle.Bold);
+                            node.NodeFont = boldNodeFont;
                         holder.Nodes.Add(node);
                     }
                     // Under a filter, a part left with no matching chapters is dropped.
@@ -412,7 +417,7 @@ namespace PrinciplesBeforePersonalities
             // over it.
             reader.Text = currentPage.Plain;
             reader.SelectAll();
-            reader.SelectionFont = new Font("Georgia", 14f);
+            reader.SelectionFont = bodyFont;
             reader.SelectionColor = Ink;
             reader.SelectionAlignment = HorizontalAlignment.Left;
             reader.SelectionBackColor = Paper;
@@ -450,7 +455,7 @@ namespace PrinciplesBeforePersonalities
                 if (IsHeading(p))
                 {
                     reader.Select(position, p.Length);
-                    reader.SelectionFont = new Font("Georgia", 12f, FontStyle.Bold);
+                    reader.SelectionFont = headingFont;
                     reader.SelectionAlignment = HorizontalAlignment.Center;
                     reader.SelectionColor = Color.FromArgb(26, 40, 70);
                 }
@@ -627,7 +632,7 @@ namespace PrinciplesBeforePersonalities
 
         private void ClearNoteViews()
         {
-            foreach (var nv in noteViews.Values) pageHost.Controls.Remove(nv);
+            foreach (var nv in noteViews.Values) { pageHost.Controls.Remove(nv); nv.Dispose(); }
             noteViews.Clear();
         }
 
@@ -736,7 +741,9 @@ namespace PrinciplesBeforePersonalities
         {
             string wanted = (pageBox.Text ?? "").Trim();
             if (wanted.Length == 0 || currentBook == null) return;
-            foreach (var chapter in currentBook.chapters)
+            // Imported books number each chapter's pages from 1, so the open chapter is looked in
+            // first.
+            foreach (var chapter in currentBook.chapters.OrderBy(c => c != currentChapter))
                 foreach (var page in chapter.pages)
                     if (page.numberLabel == wanted && (chapter.part == "The Book" || currentChapter == null || currentChapter.part != "The Book"))
                     {

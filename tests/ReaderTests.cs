@@ -169,6 +169,14 @@ namespace PrinciplesBeforePersonalities.Tests
                 Call("JumpToPage");
                 Assert.Equal("page-4", PageId);
             }
+
+            // An imported book numbers each chapter's pages from 1, so the open chapter's page wins.
+            var book = (Book)Call("BookFromText", "ONE SIDE\nfirst\n\nTWO SIDE\nsecond", "Sides");
+            Get<List<Book>>("books").Add(book);
+            Call("Open", book, book.chapters[1], book.chapters[1].pages[0]);
+            box.Text = "1";
+            Call("JumpToPage");
+            Assert.Equal(book.chapters[1].pages[0].id, PageId);
         }
 
         [Fact]
