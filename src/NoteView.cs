@@ -43,19 +43,16 @@ namespace PrinciplesBeforePersonalities
             };
             foreach (string colorName in Pens.Names)
             {
-                // Copies the loop variable so each handler keeps its own color name under the C#
-                // version in use.
-                string c = colorName;
                 Button dot = new Button
                 {
                     Width = 12, Height = 12, Margin = new Padding(2, 6, 0, 0),
-                    FlatStyle = FlatStyle.Flat, BackColor = Pens.Ink(c)
+                    FlatStyle = FlatStyle.Flat, BackColor = Pens.Ink(colorName)
                 };
                 dot.FlatAppearance.BorderSize = 0;
                 dot.Click += delegate
                 {
-                    note.color = c;
-                    BackColor = Pens.Note(c);
+                    note.color = colorName;
+                    BackColor = Pens.Note(colorName);
                     bar.BackColor = BackColor;
                     body.BackColor = BackColor;
                     owner.CommitNote(note);
