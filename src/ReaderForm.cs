@@ -550,14 +550,13 @@ namespace PrinciplesBeforePersonalities
         {
             // Offsets are in reader text positions, with end exclusive; a selection of 5 chars at
             // 10 is stored as start 10, end 15.
-            int s = start, eOff = end;
             var kept = new List<HighlightMark>();
             foreach (var h in state.highlights)
             {
                 if (h.bookId != currentBook.id || h.pageId != currentPage.id) { kept.Add(h); continue; }
-                kept.AddRange(Subtract(h, s, eOff));
+                kept.AddRange(Subtract(h, start, end));
             }
-            kept.Add(new HighlightMark { id = Guid.NewGuid().ToString(), bookId = currentBook.id, pageId = currentPage.id, start = s, end = eOff, color = color });
+            kept.Add(new HighlightMark { id = Guid.NewGuid().ToString(), bookId = currentBook.id, pageId = currentPage.id, start = start, end = end, color = color });
             state.highlights = kept;
             Save();
         }
@@ -565,20 +564,20 @@ namespace PrinciplesBeforePersonalities
         private void EraseSelection()
         {
             if (pendingLength <= 0 || currentPage == null || pendingPage != currentPage.id) return;
-            int s = pendingStart;
-            int eOff = pendingStart + pendingLength;
+            int start = pendingStart;
+            int end = pendingStart + pendingLength;
             var kept = new List<HighlightMark>();
             foreach (var h in state.highlights)
             {
                 if (h.bookId != currentBook.id || h.pageId != currentPage.id) { kept.Add(h); continue; }
-                kept.AddRange(Subtract(h, s, eOff));
+                kept.AddRange(Subtract(h, start, end));
             }
             state.highlights = kept;
             // The range is painted back to paper colour on screen, then reselected so the reader
             // still sees what was erased.
-            reader.Select(s, pendingLength);
+            reader.Select(start, pendingLength);
             reader.SelectionBackColor = Paper;
-            reader.Select(s, pendingLength);
+            reader.Select(start, pendingLength);
             Save();
         }
 
