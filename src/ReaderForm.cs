@@ -199,7 +199,7 @@ namespace PrinciplesBeforePersonalities
                 dot.FlatAppearance.BorderColor = Color.White;
                 dot.FlatAppearance.BorderSize = colorName == pen ? 2 : 0;
                 dot.Click += (s, e) => ChooseColor(colorName, dot);
-                var dotTip = new ToolTip(); dotTip.SetToolTip(dot, "Highlight the selection in " + colorName);
+                new ToolTip().SetToolTip(dot, "Highlight the selection in " + colorName);
                 ribbon.Controls.Add(dot);
             }
 
@@ -708,7 +708,6 @@ namespace PrinciplesBeforePersonalities
 
         private void UpdateNav()
         {
-            FlatPages();
             var chapters = currentBook == null ? new List<Chapter>() : currentBook.chapters;
             int idx = currentChapter == null ? -1 : chapters.FindIndex(c => c.id == currentChapter.id);
             prevChapter.Text = idx > 0 ? "<  " + chapters[idx - 1].title : "";
