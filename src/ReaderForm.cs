@@ -218,7 +218,7 @@ namespace PrinciplesBeforePersonalities
             reader = new RichTextBox
             {
                 Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Paper,
-                ForeColor = Ink, Font = new Font("Georgia", 14f), ReadOnly = true, HideSelection = false,
+                ForeColor = Ink, Font = bodyFont, ReadOnly = true, HideSelection = false,
                 DetectUrls = false, ScrollBars = RichTextBoxScrollBars.Vertical
             };
             reader.SelectionChanged += ReaderSelectionChanged;
